@@ -322,9 +322,7 @@ namespace sbPopper
         /// </summary>
         private void contextMenuStrip1_Opening(object sender, CancelEventArgs e)
         {
-            // Keys are the player names, so the menu lists them alphabetically. Add throws on a
-            // duplicate key, so two players reporting the same friendly name would fail here while
-            // the list lock is held.
+            // Keys are the player names, so the menu lists them alphabetically, each name once.
             SortedList<string, string> friendlyNames = new SortedList<string, string>();
 
             // Build a list of soundbridges
@@ -333,7 +331,7 @@ namespace sbPopper
             {
                 foreach (KeyValuePair<string, sbMonitor> kvp in sbMonitor.mSoundBridgeList)
                 {
-                    friendlyNames.Add(kvp.Value.mFriendlyName, null);
+                    friendlyNames[kvp.Value.mFriendlyName] = null;
                     Trace.TraceInformation("contextMenuStrip1_Opening {0}", kvp.Value.mFriendlyName);
                 }
             }
@@ -434,10 +432,9 @@ namespace sbPopper
         private void btnApply_Click(object sender, EventArgs e)
         {
             settings.EnablePopup = cbPopup.Checked;
+            settings.EnableStartup = cbStartup.Checked;
             settings.Save();
 
-            // Only the popup choice is saved here; startup is re-applied from the stored setting,
-            // not from cbStartup.
             sbStartup.Enable(settings.EnableStartup);
 
             Visible = false;
@@ -656,6 +653,8 @@ namespace sbPopper
 
         public void Start()
         {
+            // The hidden form needs a handle, so Invoke hands the monitor callbacks to this thread.
+            CreateHandle();
             // Turn on logging if it's enabled
             sbLogger.Enable(settings.EnableLogging);
             appNotifyIcon.Text = "Looking for Soundbridge devices...";

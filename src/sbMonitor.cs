@@ -419,6 +419,7 @@ namespace sbPopper
 
 		private void TE(String format, params Object[] args)
 		{
+			Trace.TraceError(format, args);
 		}
 		private void TI(String format, params Object[] args)
 		{

@@ -14,7 +14,7 @@ namespace sbPopper
 			const string name = "sbPopper";
 
 			string ExePath = Assembly.GetEntryAssembly().Location;
-			RegistryKey reg = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run", true);
+			RegistryKey reg = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
 
 			// Check for existance of key and create if not
 			Object o = reg.GetValue(name);
