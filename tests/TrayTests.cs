@@ -44,6 +44,11 @@ namespace sbPopper.Tests
 				Wait.Until(() => OnUi(main, () => Icon(main).Text) == "Four\r\nSecond\r\nGroup");
 				Assert.False(den.Has("Den: Next"));
 
+				OnUi(main, () => MenuItem(main, "P&ause").PerformClick());
+				Wait.Until(() => lastfm.Has("PAUSE c=sbPopper"));
+				OnUi(main, () => MenuItem(main, "S&top").PerformClick());
+				Wait.Until(() => lastfm.Has("STOP c=sbPopper") && (OnUi(main, () => Icon(main).Text) == "sbPopper"));
+
 				OnUi(main, () => MenuItem(main, "E&xit").PerformClick());
 				Assert.True(ui.Join(10000));
 				Assert.False(Icon(main).Visible);
