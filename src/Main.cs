@@ -655,6 +655,7 @@ namespace sbPopper
         {
             // The hidden form needs a handle, so Invoke hands the monitor callbacks to this thread.
             CreateHandle();
+
             // Turn on logging if it's enabled
             sbLogger.Enable(settings.EnableLogging);
             appNotifyIcon.Text = "Looking for Soundbridge devices...";

@@ -87,11 +87,14 @@ namespace sbPopper.Tests
 			try
 			{
 				CheckBox startup = Field<CheckBox>(main, "cbStartup");
+				CheckBox popup = Field<CheckBox>(main, "cbPopup");
 				MenuItem(main, "&Open").PerformClick();
 				startup.Checked = true;
+				popup.Checked = false;
 				Field<Button>(main, "btnApply").PerformClick();
 				Assert.False(main.Visible);
 				Assert.Equal(Assembly.GetEntryAssembly().Location, run.GetValue("sbPopper"));
+				Assert.False(new Properties.Settings().EnablePopup);
 
 				MenuItem(main, "&Open").PerformClick();
 				Assert.True(startup.Checked);
@@ -101,8 +104,10 @@ namespace sbPopper.Tests
 				Assert.True(startup.Checked);
 
 				startup.Checked = false;
+				popup.Checked = true;
 				Field<Button>(main, "btnApply").PerformClick();
 				Assert.Null(run.GetValue("sbPopper"));
+				Assert.True(new Properties.Settings().EnablePopup);
 			}
 			finally
 			{
