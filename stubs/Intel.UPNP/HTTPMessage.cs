@@ -1,6 +1,6 @@
 // Stand-in for Intel.UPNP.HTTPMessage, the HTTP message class of Intel's UPnP stack, which no
 // package registry serves. Only what sbPopper calls: building an SSDP request and parsing a
-// reply (a request or status line and its header tags).
+// reply's directive and header tags.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -61,13 +61,8 @@ namespace Intel.UPNP
             HTTPMessage msg = new HTTPMessage();
             string[] lines = Encoding.UTF8.GetString(buffer, indx, count).Split(new string[] { "\r\n", "\n" }, StringSplitOptions.None);
 
-            // "M-SEARCH * HTTP/1.1" or "HTTP/1.1 200 OK"
-            string[] first = lines[0].Split(new char[] { ' ' }, 2);
-            msg.Directive = first[0];
-            if (first.Length > 1)
-            {
-                msg.DirectiveObj = first[1].EndsWith(" HTTP/1.1") ? first[1].Substring(0, first[1].Length - 9) : first[1];
-            }
+            // "M-SEARCH * HTTP/1.1" or "HTTP/1.1 200 OK": the first word is the directive.
+            msg.Directive = lines[0].Split(' ')[0];
 
             for (int i = 1; i < lines.Length && lines[i].Length > 0; ++i)
             {
