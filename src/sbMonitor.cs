@@ -174,6 +174,9 @@ namespace sbPopper
 				sb.Send("mmc\r\n");
 
 				Byte[] data = new Byte[256];
+				// The decoder keeps a character whose bytes are split across reads until the rest arrives.
+				Decoder decoder = Encoding.UTF8.GetDecoder();
+				Char[] chars = new Char[Encoding.UTF8.GetMaxCharCount(data.Length)];
 				String residue = string.Empty;
 				int bytes;
 				do
@@ -182,7 +185,7 @@ namespace sbPopper
 					bytes = sb.stream.Read(data, 0, data.Length);
 					// Text left over from the previous read is prefixed, so a line split across
 					// reads is joined again.
-					String responseData = residue + Encoding.UTF8.GetString(data, 0, bytes);
+					String responseData = residue + new String(chars, 0, decoder.GetChars(data, 0, bytes, chars, 0));
 					while (responseData.Length > 0)
 					{
 						// Either CR or LF ends a line. A CRLF pair yields an empty line, which is

@@ -110,26 +110,24 @@ namespace sbPopper
             try
             {
                 returnData = p.sendSocket.EndReceive(ar);
+
+                // An empty datagram carries no message and is skipped.
+                if (returnData > 0)
+                {
+                    HTTPMessage msg = HTTPMessage.ParseByteArray(so.receiveBuffer, 0, returnData);
+
+                    // Handlers run on the socket callback thread, before the next receive is armed, so a
+                    // slow handler delays further replies.
+                    if (p.OnSearchReply != null)
+                    {
+                        p.OnSearchReply(p, msg);
+                    }
+                }
             }
             catch (Exception e)
             {
+                // A failed receive, message or handler is only traced; the loop goes on.
                 Trace.TraceError(e.ToString());
-                return;
-            }
-
-            // A zero-byte read closes the whole listener, ending the loop.
-            if (returnData <= 0)
-            {
-                p.Close();
-                return;
-            }
-            HTTPMessage msg = HTTPMessage.ParseByteArray(so.receiveBuffer, 0, returnData);
-
-            // Handlers run on the socket callback thread, before the next receive is armed, so a
-            // slow handler delays further replies.
-            if (p.OnSearchReply != null)
-            {
-                p.OnSearchReply(p, msg);
             }
 
             // Start listening again

@@ -27,6 +27,7 @@ namespace sbPopper
 					reg.DeleteValue(name); // Remove the key
 				}
 
+				reg.Close();
 				return;
 			}
 
@@ -40,6 +41,7 @@ namespace sbPopper
 					string s = (string)o;
 					if (s == ExePath)
 					{
+						reg.Close();
 						return;
 					}
 				}
@@ -47,6 +49,7 @@ namespace sbPopper
 
 			// Add startup key data
 			reg.SetValue(name, ExePath);
+			reg.Close();
 		}
 	}
 }

@@ -82,7 +82,6 @@ namespace sbPopper.Tests
 		[Fact]
 		public void OptionsOkStoresTheStartupChoiceAndCancelDoesNot()
 		{
-			RegistryKey run = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run");
 			Main main = new Main();
 			try
 			{
@@ -93,7 +92,7 @@ namespace sbPopper.Tests
 				popup.Checked = false;
 				Field<Button>(main, "btnApply").PerformClick();
 				Assert.False(main.Visible);
-				Assert.Equal(Assembly.GetEntryAssembly().Location, run.GetValue("sbPopper"));
+				Assert.Equal(Assembly.GetEntryAssembly().Location, RunEntry());
 				Assert.False(new Properties.Settings().EnablePopup);
 
 				MenuItem(main, "&Open").PerformClick();
@@ -106,12 +105,21 @@ namespace sbPopper.Tests
 				startup.Checked = false;
 				popup.Checked = true;
 				Field<Button>(main, "btnApply").PerformClick();
-				Assert.Null(run.GetValue("sbPopper"));
+				Assert.Null(RunEntry());
 				Assert.True(new Properties.Settings().EnablePopup);
 			}
 			finally
 			{
 				main.Dispose();
+			}
+		}
+
+		// Opened anew for each look: under Mono a key held open misses what another handle stored and closed.
+		private static object RunEntry()
+		{
+			using (RegistryKey run = Registry.CurrentUser.CreateSubKey("Software\\Microsoft\\Windows\\CurrentVersion\\Run"))
+			{
+				return run.GetValue("sbPopper");
 			}
 		}
 
