@@ -348,9 +348,9 @@ namespace sbPopper
 
             // Clear the menu
             {
-                ToolStripItem modeMenuItem = contextMenuStrip1.Items[0];
+                ToolStripItem openMenuItem = contextMenuStrip1.Items[0];
                 contextMenuStrip1.Items.Clear();
-                contextMenuStrip1.Items.Add(modeMenuItem);
+                contextMenuStrip1.Items.Add(openMenuItem);
 
                 // Add the soundbridge found separator
                 contextMenuStrip1.Items.Add(new ToolStripSeparator());
