@@ -308,8 +308,6 @@ namespace sbPopper
             // showing, so unsaved edits from a cancelled dialog are discarded.
             if (Visible)
             {
-                Version version = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
-
                 cbPopup.Checked = settings.EnablePopup;
                 cbStartup.Checked = settings.EnableStartup;
                 cbUpdates.Checked = settings.EnableUpdates;
@@ -360,8 +358,7 @@ namespace sbPopper
                 {
                     // Every player item shares one handler, which reads the player name back from
                     // the item text.
-                    ToolStripMenuItem
-                    item = new ToolStripMenuItem(kvp.Key, null, new System.EventHandler(this.selectToolStripMenuItem_Click));
+                    ToolStripMenuItem item = new ToolStripMenuItem(kvp.Key, null, new System.EventHandler(this.selectToolStripMenuItem_Click));
                     if (defaultPlayerFriendlyName == kvp.Key)
                     {
                         item.Checked = true;

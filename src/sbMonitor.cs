@@ -139,11 +139,9 @@ namespace sbPopper
 		{
 			sbMonitor sb = (sbMonitor)obj;
 
-			Uri myUri;
 			try
 			{
-				myUri = new Uri(sb.mURL);
-				sb.client = new TcpClient(myUri.DnsSafeHost, 4444);
+				sb.client = new TcpClient(new Uri(sb.mURL).DnsSafeHost, 4444);
 				sb.stream = sb.client.GetStream();
 			}
 			catch (Exception e)
@@ -293,8 +291,7 @@ namespace sbPopper
 			{
 				// The collection is passed to subscribers and then replaced rather than cleared,
 				// so a kept reference never sees the next song's fields.
-				NameValueCollection result = currentSong;
-				mOnResponse(Thread.CurrentThread, this, "GetCurrentSongInfo", result);
+				mOnResponse(Thread.CurrentThread, this, "GetCurrentSongInfo", currentSong);
 				currentSong = new NameValueCollection();
 				mSendQueue.Enqueue("GetCurrentSongInfo\r\n");
 			}

@@ -38,8 +38,7 @@ namespace sbPopper
 				// executable's path.
 				if (RegistryValueKind.String == reg.GetValueKind(name))
 				{
-					string s = (string)o;
-					if (s == ExePath)
+					if ((string)o == ExePath)
 					{
 						reg.Close();
 						return;
